@@ -41,6 +41,7 @@ namespace IrcTwitterGateway {
 		private TwitterMessageHandler c = null;
 		public string id;
 		public string pass;
+		public string apiUrl = "https://twitter.com/";
 		decimal? prevRepliesId = null;
 		public event TwitterMessageHandler OnTwitterMessage {
 			add { lock (this) { c+=value; } }
@@ -63,7 +64,7 @@ namespace IrcTwitterGateway {
 			for (int i = 1;i<=6;i++) {
 				try {
 					byte[] buf = Encoding.ASCII.GetBytes("");
-					HttpWebRequest req = (HttpWebRequest) HttpWebRequest.Create("https://twitter.com/statuses/update.xml?source=irctwittergateway&status="+HttpUtility.UrlEncode(message));
+					HttpWebRequest req = (HttpWebRequest) HttpWebRequest.Create(apiUrl+"statuses/update.xml?source=irctwittergateway&status="+HttpUtility.UrlEncode(message));
 					req.Method="POST";
 					req.ContentLength=buf.Length;
 					req.ContentType="application/x-www-form-urlencoded";
@@ -107,14 +108,15 @@ namespace IrcTwitterGateway {
 			string xml = "";
 			for (int i = 1;i<=6;i++) {
 				try {
-					HttpWebRequest req = (HttpWebRequest) HttpWebRequest.Create("https://twitter.com/statuses/mentions.xml"+(prevRepliesId!=null ? "?since_id="+((decimal) prevRepliesId).ToString() : ""));
+					HttpWebRequest req = (HttpWebRequest) HttpWebRequest.Create(apiUrl+"statuses/mentions.xml"+(prevRepliesId!=null ? "?since_id="+((decimal) prevRepliesId).ToString() : ""));
 					req.Method="GET";
 					req.Headers.Add("Authorization: Basic "+Convert.ToBase64String(Encoding.ASCII.GetBytes(id+":"+pass)));
 					req.Headers.Add("X-Twitter-Client: IrcTwitterGateway");
 					req.Headers.Add("X-Twitter-Client-Version: 0.01");
 					req.Headers.Add("X-Twitter-Client-URL: http://gateway.example/itg.xml");
 					req.Timeout=i*10000;
-					HttpWebResponse res = (HttpWebResponse) req.GetResponse();
+					HttpWebResponse res;
+					try { res=(HttpWebResponse) req.GetResponse(); } catch (WebException we) when ((we.Response as HttpWebResponse)?.StatusCode==HttpStatusCode.BadRequest) { res=(HttpWebResponse) we.Response; }
 					if (res.StatusCode==HttpStatusCode.BadRequest) {
 						throw new APILimitException();
 					}
@@ -171,8 +173,8 @@ namespace IrcTwitterGateway {
 						c(postMessage.id,postMessage.message);
 					}
 				}
-			} else if (messages.Count>0) {
-				prevRepliesId=messages[0].messageId;
+			} else {
+				prevRepliesId=messages.Count>0 ? messages[0].messageId : 0;
 			}
 		}
 	}
