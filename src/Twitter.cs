@@ -38,14 +38,14 @@ namespace IrcTwitterGateway {
 		}
 
 		public delegate void TwitterMessageHandler(string id,string message);
-		private TwitterMessageHandler c = null;
+		private TwitterMessageHandler handlers = null;
 		public string id;
 		public string pass;
 		public string apiUrl = "https://twitter.com/";
 		decimal? prevRepliesId = null;
 		public event TwitterMessageHandler OnTwitterMessage {
-			add { lock (this) { c+=value; } }
-			remove { lock (this) { c-=value; } }
+			add { lock (this) { handlers+=value; } }
+			remove { lock (this) { handlers-=value; } }
 		}
 
 		private struct TwitterMessage {
@@ -169,8 +169,8 @@ namespace IrcTwitterGateway {
 						// with id "bob" leaves "hi".
 						postMessage.message=postMessage.message.Substring(this.id.Length+2);
 					}
-					if (c != null) {
-						c(postMessage.id,postMessage.message);
+					if (handlers != null) {
+						handlers(postMessage.id,postMessage.message);
 					}
 				}
 			} else {
