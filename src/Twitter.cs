@@ -108,7 +108,7 @@ namespace IrcTwitterGateway {
 			string xml = "";
 			for (int i = 1;i<=6;i++) {
 				try {
-					HttpWebRequest req = (HttpWebRequest) HttpWebRequest.Create(apiUrl+"statuses/mentions.xml"+(prevRepliesId!=null ? "?since_id="+((decimal) prevRepliesId).ToString() : ""));
+					HttpWebRequest req = (HttpWebRequest) HttpWebRequest.Create(apiUrl+"statuses/mentions.xml"+(prevRepliesId!=null ? "?since_id="+prevRepliesId : ""));
 					req.Method="GET";
 					req.Headers.Add("Authorization: Basic "+Convert.ToBase64String(Encoding.ASCII.GetBytes(id+":"+pass)));
 					req.Headers.Add("X-Twitter-Client: IrcTwitterGateway");
